@@ -52,7 +52,7 @@ internal sealed class Updater
     }
 
     /// <summary>Chave pública embutida que verifica a assinatura do manifesto.</summary>
-    private string ResolveKey() => "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEq4iAwmcX+2ejKiXJwM6pNOCyXMzXWKIK1yd5kudCysvUdeGFrLMKkh+Tle0BdbXe8y/FZMeUI5knMEHlJbqZ1A==";
+    private string ResolveKey() => _o.PublicKey ?? "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEq4iAwmcX+2ejKiXJwM6pNOCyXMzXWKIK1yd5kudCysvUdeGFrLMKkh+Tle0BdbXe8y/FZMeUI5knMEHlJbqZ1A==";
 
     private async Task<int> RunCoreAsync(CancellationToken ct)
     {
