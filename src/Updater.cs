@@ -295,7 +295,7 @@ internal sealed class Updater
             // a network error, which leads to offline mode.
             if (failure != null) { ct.ThrowIfCancellationRequested(); throw failure switch
                 {
-                    IntegrityException ie => (Exception)new ExitException(12, "HASH INVALIDO: " + ie.Message + " Nada foi aplicado; a instalacao atual continua intacta."),
+                    IntegrityException ie => new ExitException(12, "HASH INVALIDO: " + ie.Message + " Nada foi aplicado; a instalacao atual continua intacta."),
                     IOException ioe when Cdn.IsDiskFull(ioe) => new ExitException(13, "Disco cheio durante o download: " + ioe.Message),
                     IOException or UnauthorizedAccessException => new ExitException(13, "Erro de disco durante o download: " + failure.Message),
                     NetworkException ne => ne,
@@ -621,7 +621,7 @@ internal sealed class Updater
         var body = r.bytes;
         // A response that is empty, contains a NUL byte, or starts with '<' (an HTML page) is
         // rejected as not an ini.
-        if (body.Length == 0 || Array.IndexOf(body, (byte)0) >= 0 || body[0] == (byte)'<')
+        if (body.Length == 0 || Array.IndexOf(body, (byte)0) >= 0 || body[0] == '<')
         {
             if (haveLocal) { _ui.Warn("Resposta do endpoint do ini invalida; mantendo o ini local."); return 0; }
             throw new ExitException(1, "Resposta do endpoint do ini invalida (nao parece um .ini).");
